@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using MQTTnet;
-using MQTTnet.Client;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
@@ -36,7 +35,7 @@ namespace VelraTro.Security.Hardware.HQVT
         /// <param name="username">用户名</param>
         /// <param name="password">密码</param>
         public MQTTClient(IHostApplicationLifetime appLifetime,
-            MqttFactory factory,
+            MqttClientFactory factory,
             ILogger<MQTTClient> logger,
             string server = "mqtt.broker.example",
             int port = 1883,
