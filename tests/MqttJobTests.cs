@@ -20,7 +20,7 @@ namespace VelraTro.Security.Hardware.HQVT.Tests
     /// </summary>
     public class MqttFixture : IAsyncLifetime
     {
-        private MqttServer _server;
+        public MqttServer Server { get; private set; }
 
         public IHost Host { get; private set; }
 
@@ -42,9 +42,9 @@ namespace VelraTro.Security.Hardware.HQVT.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            _server = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithDefaultEndpoint()
+            Server = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithDefaultEndpoint()
                 .WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build());
-            await _server.StartAsync();
+            await Server.StartAsync();
 
             var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
             builder.Logging.ClearProviders();
@@ -69,8 +69,8 @@ namespace VelraTro.Security.Hardware.HQVT.Tests
             Device.Dispose();
             await Host.StopAsync();
             Host.Dispose();
-            await _server.StopAsync();
-            _server.Dispose();
+            await Server.StopAsync();
+            Server.Dispose();
         }
     }
 
@@ -149,6 +149,28 @@ namespace VelraTro.Security.Hardware.HQVT.Tests
             var item = Next(_fixture.Handle.Items);
             Assert.Equal(("SN1", "张三", new DateTime(2026, 12, 11, 8, 30, 0)), (item.Sn, item.Name, item.Time));
             Assert.Equal(new byte[] { 1, 2, 3 }, item.FileData);
+        }
+
+        [Fact]
+        public async Task Subscriptions_come_back_after_the_broker_drops_the_connection()
+        {
+            var subscribed = new BlockingCollection<string>();
+            _fixture.Server.ClientSubscribedTopicAsync += e =>
+            {
+                subscribed.Add(e.TopicFilter.Topic);
+                return Task.CompletedTask;
+            };
+            var clients = await _fixture.Server.GetClientsAsync();
+            foreach (var client in clients)
+            {
+                if (client.Id.StartsWith("RenneVik.HQVT.")) await client.DisconnectAsync();
+            }
+
+            while (Next(subscribed) != "mqtt/face/SN1/Ack")
+            {
+            }
+            await Publish("mqtt/face/SN1/Ack", "{\"messageId\":\"41\",\"info\":{\"result\":\"ok\"}}");
+            Assert.Equal(41, Next(_fixture.Handle.Results).Id);
         }
 
         [Fact]

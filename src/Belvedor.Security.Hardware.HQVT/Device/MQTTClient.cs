@@ -275,10 +275,16 @@ namespace VelraTro.Security.Hardware.HQVT
         /// <summary>
         /// 处理连接成功事件
         /// </summary>
-        private Task OnConnected(MqttClientConnectedEventArgs e)
+        private async Task OnConnected(MqttClientConnectedEventArgs e)
         {
             _logger.LogInformation("MQTT 连接成功 -> 服务端: {Server}", _options.ChannelOptions.ToString());
-            return Task.CompletedTask;
+
+            // 清除会话重连后服务端已无订阅，重新订阅本地已登记的主题
+            foreach (var topic in _subscribes.Keys)
+            {
+                await _client.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(topic).WithExactlyOnceQoS().Build(),
+                    _appLifetime.ApplicationStopping);
+            }
         }
 
         /// <summary>
