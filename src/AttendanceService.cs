@@ -72,9 +72,7 @@ namespace VelraTro.Security.Hardware.HQVT
             {
                 if (!data.HasVal()) continue;
 
-                var result = await _client.PublishAsync(publishTopicName, data);
-
-                output &= result;
+                output &= await _client.PublishAsync(publishTopicName, data);
             }
 
             return output;

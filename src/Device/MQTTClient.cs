@@ -66,10 +66,8 @@ namespace VelraTro.Security.Hardware.HQVT
         {
             if (body is null) return true;
 
-            var res = await PublishAsync(topicName, JsonConvert.SerializeObject(body, Constant.CacheSerializerSettings),
+            return await PublishAsync(topicName, JsonConvert.SerializeObject(body, Constant.CacheSerializerSettings),
                 cancellationToken);
-
-            return res;
         }
 
         /// <summary>
