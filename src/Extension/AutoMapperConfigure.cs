@@ -15,9 +15,9 @@ namespace Microsoft.Extensions.DependencyInjection
         {
             CreateMap<Personnel, PushUserRequest>()
                 .ForMember(d => d.MessageId, opt => opt.MapFrom(s => s.Id))
-                .ForMember(d => d.Info, v =>
+                .ForMember(d => d.Info, opt =>
                 {
-                    v.MapFrom(s => new UserItem
+                    opt.MapFrom(s => new UserItem
                     {
                         CustomId = s.IDCard.IDNum,
                         Name = s.IDCard.Name,
@@ -39,9 +39,9 @@ namespace Microsoft.Extensions.DependencyInjection
 
             CreateMap<Employees, PushUserRequest>()
                 .ForMember(d => d.MessageId, opt => opt.MapFrom(s => s.MessageId))
-                .ForMember(d => d.Info, w =>
+                .ForMember(d => d.Info, opt =>
                 {
-                    w.MapFrom(s => new UserItem
+                    opt.MapFrom(s => new UserItem
                     {
                         CustomId = s.IDNum,
                         Name = s.Name,
@@ -70,7 +70,7 @@ namespace Microsoft.Extensions.DependencyInjection
                 .ForMember(d => d.Workcode, opt => opt.MapFrom(s => 0))
                 .ForMember(d => d.Temperature, opt => opt.MapFrom(s => s.Info.Temperature))
                 .ForMember(d => d.Sn, opt => opt.MapFrom(s => s.Info.FacesluiceId))
-                .ForMember(d => d.Time, opt => opt.MapFrom(s => (Convert.ToDateTime(s.Info.Time))))
+                .ForMember(d => d.Time, opt => opt.MapFrom(s => Convert.ToDateTime(s.Info.Time)))
                 .ForMember(d => d.Type, opt => opt.MapFrom(s => (AttendanceItemType)0))
                 .ForMember(d => d.FileData, opt => opt.MapFrom(s => GetByte(s.Info.Pic)));
         }
