@@ -75,13 +75,13 @@ namespace VelraTro.Security.Hardware.HQVT.Tests
     }
 
     /// <summary>
-    /// 经 MQTT 的任务：下发、上报与客户端本身
+    /// 经 MQTT 的下发、上报与客户端本身
     /// </summary>
-    public class MqttJobTests : IClassFixture<MqttFixture>
+    public class MqttTests : IClassFixture<MqttFixture>
     {
         private readonly MqttFixture _fixture;
 
-        public MqttJobTests(MqttFixture fixture)
+        public MqttTests(MqttFixture fixture)
         {
             _fixture = fixture;
         }
